@@ -73,7 +73,7 @@ internal static class BackpackSlotNamePatch
 {
     private static void Postfix(BackpackSlot __instance, ref string __result)
     {
-        if (__instance.backpackType == BackpackSlot.BackpackType.Tent) __result = "NC_Tent";
+        if (__instance.backpackType == Items.ItemRegistry.TentType) __result = "NC_Tent";
     }
 }
 
@@ -84,7 +84,7 @@ internal static class WornTentPatch
     {
         Character c = __instance.character;
         // Only tent backpacks are blocked; other worn packs keep their base result.
-        if (c != null && c.player != null && c.player.backpackSlot.backpackType == BackpackSlot.BackpackType.Tent)
+        if (c != null && c.player != null && c.player.backpackSlot.backpackType == Items.ItemRegistry.TentType)
             __result = false;
     }
 }

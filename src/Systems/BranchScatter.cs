@@ -104,7 +104,7 @@ internal static class BranchScatter
         if (World.PlacedTent.All.Count > 0) return true;
         if (Item.ALL_ITEMS.Any(i => i != null && ItemRegistry.IsTent(i))) return true;
         return Character.AllCharacters.Any(c => c != null && c.player != null
-            && c.player.backpackSlot.backpackType == BackpackSlot.BackpackType.Tent);
+            && c.player.backpackSlot.backpackType == ItemRegistry.TentType);
     }
 
     public static void SpawnItemNear(Character c, string itemName, float distance)
