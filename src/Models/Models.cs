@@ -183,7 +183,7 @@ namespace NightCamp.Models
             // The model's bounds centre sits on the root's pivot, not its bottom as in
             // FitStanding.
             inst.transform.localPosition = -b.center * s; // centered: root of the object at its position
-            return inst.GetComponentInChildren<MeshRenderer>();
+            return inst.GetComponentInChildren<MeshRenderer>(true);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace NightCamp.Models
             GameObject inst = model.CreateInstance(container.transform, "NC_Model", overrideMaterial);
             inst.transform.SetSiblingIndex(0); // model first in the container
             FitInto(inst, model, b);
-            return inst.GetComponentInChildren<MeshRenderer>();
+            return inst.GetComponentInChildren<MeshRenderer>(true);
         }
     }
     
