@@ -28,8 +28,8 @@ public static class Level
         gui.interactPromptText = Text(gui.transform, "InteractPrompt");
 
         var ambience = new GameObject("Ambience").AddComponent<AmbienceAudio>();
-        ambience.nightStinger = new[] { new AudioClip("night_stinger", 4f) };
-        ambience.sunSetStinger = new[] { new AudioClip("sunset_stinger", 4f) };
+        ambience.nightStinger = new[] { new AudioClip("night_stinger") };
+        ambience.sunSetStinger = new[] { new AudioClip("sunset_stinger") };
 
         var scout = Scout("Scout", Vector3.zero, false);
         Character.localCharacter = scout;
@@ -110,7 +110,7 @@ public static class Level
         flames.SetActive(false);
         flames.AddComponent<ParticleSystem>();
         var crackle = flames.AddComponent<AudioSource>();
-        crackle.clip = new AudioClip("campfire_crackle", 10f);
+        crackle.clip = new AudioClip("campfire_crackle");
         crackle.loop = true;
         flames.AddComponent<Light>();
         var campfire = go.AddComponent<Campfire>();

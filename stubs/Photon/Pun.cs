@@ -69,12 +69,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static bool LeaveRoom()
-        {
-            InRoom = false;
-            return true;
-        }
-
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation,
             byte group = 0, object[] data = null)
         {
@@ -150,8 +144,6 @@ namespace Photon.Pun
         public ViewSynchronization Synchronization;
         public List<Component> ObservedComponents;
         public OwnershipOption OwnershipTransfer;
-
-        public bool IsMine => true;
 
         public int ViewID
         {

@@ -16,14 +16,11 @@ namespace UnityEngine
 
     public class Object
     {
-        static int nextId;
-        readonly int id = ++nextId;
         [NonSerialized] internal bool destroyed;
         string objectName = "";
 
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => name;
 
         static bool Alive(Object o) => !(o is null) && !o.destroyed;
@@ -207,7 +204,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>Awake, Start (void or a coroutine), Update, LateUpdate and OnDestroy are found by name.</summary>
@@ -227,7 +223,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 

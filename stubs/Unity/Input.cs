@@ -8,12 +8,11 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
     {
-        // A press or release shows in the frame that follows it.
-        int pressedFrame = -1, releasedFrame = -1;
+        // A press shows in the frame that follows it.
+        int pressedFrame = -1;
 
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
 
         public void Press()
         {
@@ -21,11 +20,7 @@ namespace UnityEngine.InputSystem.Controls
             isPressed = true;
         }
 
-        public void Release()
-        {
-            if (isPressed) releasedFrame = Time.frameCount + 1;
-            isPressed = false;
-        }
+        public void Release() => isPressed = false;
     }
 
     public class KeyControl : ButtonControl { }

@@ -36,13 +36,10 @@ namespace UnityEngine
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
         public static Vector3 right => new(1, 0, 0);
-        public static Vector3 left => new(-1, 0, 0);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
-        public void Normalize() => this = normalized;
 
         // The fields are laid out in order, so the indexer reads them as a span.
         public float this[int i] { get => MemoryMarshal.CreateSpan(ref x, 3)[i]; set => MemoryMarshal.CreateSpan(ref x, 3)[i] = value; }
@@ -66,7 +63,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static float Angle(Vector3 from, Vector3 to)
         {
@@ -74,9 +70,7 @@ namespace UnityEngine
             return d < 1e-15f ? 0 : Mathf.Acos(Mathf.Clamp(Dot(from, to) / d, -1, 1)) * Mathf.Rad2Deg;
         }
 
-        public static Vector3 Project(Vector3 v, Vector3 n) => n.sqrMagnitude < Mathf.Epsilon ? zero : n * (Dot(v, n) / n.sqrMagnitude);
-
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
+        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => n.sqrMagnitude < Mathf.Epsilon ? v : v - n * (Dot(v, n) / n.sqrMagnitude);
 
         public static Vector3 MoveTowards(Vector3 a, Vector3 b, float maxDelta) =>
             Distance(a, b) <= maxDelta ? b : a + (b - a).normalized * maxDelta;
@@ -174,12 +168,6 @@ namespace UnityEngine
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1);
-            return d > 1 - 1e-6f ? 0 : Mathf.Acos(d) * 2 * Mathf.Rad2Deg;
-        }
-
         public Quaternion normalized
         {
             get
@@ -218,7 +206,6 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 Scale(Vector3 s) => new(Num.Matrix4x4.CreateScale(s.x, s.y, s.z));
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(a.n * b.n);
         public Matrix4x4 transpose => new(Num.Matrix4x4.Transpose(n));
         public Matrix4x4 inverse => Num.Matrix4x4.Invert(n, out var r) ? new(r) : zero;
@@ -228,12 +215,6 @@ namespace UnityEngine
             var r = new Vector4();
             for (int i = 0; i < 4; i++) r[i] = m[i, 0] * v.x + m[i, 1] * v.y + m[i, 2] * v.z + m[i, 3] * v.w;
             return r;
-        }
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector4 r = this * new Vector4(p.x, p.y, p.z, 1);
-            return (Vector3)r / r.w;
         }
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => this * new Vector4(p.x, p.y, p.z, 1);
@@ -254,11 +235,8 @@ namespace UnityEngine
 
         void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) / 2; center = lo + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
 
         public float SqrDistance(Vector3 p) => Vector3.Max(Vector3.Max(min - p, p - max), Vector3.zero).sqrMagnitude;
-
-        public bool Contains(Vector3 p) => SqrDistance(p) == 0;
     }
 
     public struct Color
@@ -267,7 +245,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
-        public static Color clear => new(0, 0, 0, 0);
         public Color gamma => new(ToSrgb(r), ToSrgb(g), ToSrgb(b), a);
         static float ToSrgb(float c) => c <= 0.0031308f ? 12.92f * c : 1.055f * (float)Math.Pow(c, 1 / 2.4) - 0.055f;
         public static Color operator *(Color p, Color q) => new(p.r * q.r, p.g * q.g, p.b * q.b, p.a * q.a);
@@ -309,7 +286,6 @@ namespace UnityEngine
         public static float MoveTowards(float cur, float target, float maxDelta) =>
             Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -317,7 +293,6 @@ namespace UnityEngine
         public static float Acos(float f) => (float)Math.Acos(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sign(float f) => f >= 0 ? 1 : -1;
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8);
 
         // 2D gradient noise: unit gradients hashed from the lattice corners, quintic fade; about 0..1.
         public static float PerlinNoise(float x, float y)
@@ -355,16 +330,6 @@ namespace UnityEngine
         static float Turn => value * 2 * Mathf.PI;
         static Vector2 Polar(float r, float a) => new(r * Mathf.Cos(a), r * Mathf.Sin(a));
         public static Vector2 insideUnitCircle => Polar(Mathf.Sqrt(value), Turn);
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = value * 2 - 1;
-                Vector2 c = Polar(Mathf.Sqrt(1 - z * z), Turn);
-                return new Vector3(c.x, c.y, z);
-            }
-        }
 
         // Shoemake's uniform random rotation.
         public static Quaternion rotation

@@ -18,37 +18,22 @@ public class ParticleSystem : Component
 {
     public bool isPlaying { get; private set; }
     public void Play() => isPlaying = true;
-    public void Stop() => isPlaying = false;
 }
 
 public sealed class AudioClip : Object
 {
-    public AudioClip(string name, float length = 1f) { this.name = name; this.length = length; }
-    public float length { get; } // seconds
+    public AudioClip(string name) { this.name = name; }
 }
 
 public class AudioSource : Behaviour
 {
-    bool playing;
-    float startedAt;
-
     public AudioClip clip { get; set; }
     public bool loop { get; set; }
     public float volume { get; set; } = 1f;
     public float spatialBlend { get; set; }
     public bool playOnAwake { get; set; } = true;
-    // A clip that doesn't loop ends after its length.
-    public bool isPlaying => playing && clip != null && (loop || Time.time < startedAt + clip.length);
 
-    public void Play()
-    {
-        if (clip == null) return;
-        playing = true;
-        startedAt = Time.time;
-        Print(clip, volume);
-    }
-
-    public void Stop() => playing = false;
+    public void Play() => Print(clip, volume);
 
     // The one-shot's loudness is the source volume scaled by volumeScale.
     public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => Print(clip, volume * volumeScale);

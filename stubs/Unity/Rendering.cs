@@ -108,9 +108,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTextureScale(string name, Vector2 value) => values[name + "/scale"] = value;
-        public Vector2 GetTextureScale(string name) => Get(name + "/scale", Vector2.one);
         public void SetTextureOffset(string name, Vector2 value) => values[name + "/offset"] = value;
-        public Vector2 GetTextureOffset(string name) => Get(name + "/offset", Vector2.zero);
         T Get<T>(string key, T fallback) => values.TryGetValue(key, out var v) && v is T t ? t : fallback;
     }
 
