@@ -93,6 +93,13 @@ namespace NightCamp.Tests
             Host.NewLevel();
             Camp();
             Sleep();
+            // Asleep, walking is dropped but looking around is kept.
+            var (at, view) = (Host.Me.transform.position, Host.Me.data.lookDirection);
+            UnityEngine.InputSystem.Mouse.current.delta = new Vector2(30f, 0f);
+            Host.Press(UnityEngine.InputSystem.Keyboard.current["W"], 0.5f);
+            UnityEngine.InputSystem.Mouse.current.delta = Vector2.zero;
+            Assert.Equal(at, Host.Me.transform.position);
+            Assert.NotEqual(view, Host.Me.data.lookDirection);
             Host.Key("Space");
             Assert.False(SleepManager.IsSleeping);
             Assert.Equal("You got up.", Hud("Message"));

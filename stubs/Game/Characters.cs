@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 public class CharacterData
 {
@@ -29,6 +30,7 @@ public class Character : MonoBehaviourPun
 {
     /// <summary>Cold that the night adds each second to a scout out in it.</summary>
     public const float NightColdPerSecond = 0.01f;
+    public const float WalkSpeed = 3f;
 
     public static Character localCharacter;
     public static List<Character> AllCharacters = new List<Character>();
@@ -60,6 +62,11 @@ public class Character : MonoBehaviourPun
     {
         if (!IsLocal) return;
         input.Sample();
+        // The mouse turns the view; the movement keys walk along it.
+        var look = Quaternion.AngleAxis(input.lookInput.x, Vector3.up) * data.lookDirection;
+        data.lookDirection = Quaternion.AngleAxis(-input.lookInput.y, Vector3.Cross(Vector3.up, look).normalized) * look;
+        var ahead = Vector3.ProjectOnPlane(data.lookDirection, Vector3.up).normalized;
+        transform.position += (ahead * input.movementInput.y + Vector3.Cross(Vector3.up, ahead) * input.movementInput.x) * WalkSpeed * Time.deltaTime;
         // The camera sits at the scout's eyes and looks where the scout looks.
         if (MainCamera.instance != null)
         {
@@ -81,6 +88,7 @@ public class CharacterInput : MonoBehaviour
     public bool interactWasPressed;
     public bool interactIsPressed;
     public bool usePrimaryIsPressed;
+    public Vector2 movementInput;
 
     public Vector2 lookInput { get; set; }
 
@@ -93,12 +101,16 @@ public class CharacterInput : MonoBehaviour
         interactWasPressed = keyboard != null && keyboard.eKey.wasPressedThisFrame;
         interactIsPressed = keyboard != null && keyboard.eKey.isPressed;
         usePrimaryIsPressed = Mouse.current != null && Mouse.current.leftButton.isPressed;
+        movementInput = keyboard == null ? Vector2.zero : new Vector2(Axis(keyboard.dKey, keyboard.aKey), Axis(keyboard.wKey, keyboard.sKey));
+        lookInput = Mouse.current != null ? Mouse.current.delta : Vector2.zero;
     }
+
+    static float Axis(ButtonControl positive, ButtonControl negative) => (positive.isPressed ? 1f : 0f) - (negative.isPressed ? 1f : 0f);
 
     public void ResetInput()
     {
         jumpWasPressed = interactWasPressed = interactIsPressed = usePrimaryIsPressed = false;
-        lookInput = Vector2.zero;
+        movementInput = lookInput = Vector2.zero;
     }
 }
 

@@ -34,13 +34,13 @@ namespace UnityEngine.InputSystem
 
         public Keyboard()
         {
-            foreach (var k in new[] { "F6", "F7", "F8", "F9", "F10", "Space", "E" }) keys[k] = new KeyControl();
+            foreach (var k in new[] { "F6", "F7", "F8", "F9", "F10", "Space", "E", "W", "A", "S", "D" }) keys[k] = new KeyControl();
         }
 
         // Null when there is no keyboard; a host may set it so.
         public static Keyboard current { get; set; } = new Keyboard();
 
-        // The key by name ("F6".."F10", "Space", "E"; any case), or null.
+        // The key by name ("F6".."F10", "Space", "E", "W", "A", "S", "D"; any case), or null.
         public KeyControl this[string name] => keys.TryGetValue(name, out var k) ? k : null;
 
         public KeyControl f6Key => keys["F6"];
@@ -50,11 +50,17 @@ namespace UnityEngine.InputSystem
         public KeyControl f10Key => keys["F10"];
         public KeyControl spaceKey => keys["Space"];
         public KeyControl eKey => keys["E"];
+        public KeyControl wKey => keys["W"];
+        public KeyControl aKey => keys["A"];
+        public KeyControl sKey => keys["S"];
+        public KeyControl dKey => keys["D"];
     }
 
     public class Mouse
     {
         public static Mouse current { get; set; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
+        // How far the mouse moved this frame, in degrees of turn; the host sets it.
+        public Vector2 delta { get; set; }
     }
 }
