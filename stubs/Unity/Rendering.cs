@@ -16,9 +16,9 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int vertexCount => verts.Count;
-        public Vector3[] vertices { get => verts.ToArray(); set => SetVertices(new List<Vector3>(value)); }
-        public Vector3[] normals { get => norms.ToArray(); set => norms = new List<Vector3>(value); }
-        public Vector2[] uv { get => uvs[0]?.ToArray() ?? new Vector2[0]; set => SetUVs(0, value); }
+        public Vector3[] vertices => verts.ToArray();
+        public Vector3[] normals => norms.ToArray();
+        public Vector2[] uv => uvs[0]?.ToArray() ?? new Vector2[0];
 
         public int subMeshCount
         {
@@ -251,7 +251,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 }
 
