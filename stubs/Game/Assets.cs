@@ -108,6 +108,7 @@ public static class GameLoader
 
         var pack = MakeItem<Backpack>(db, "Backpack", 1, new Vector3(0.5f, 0.6f, 0.3f), new Color(0.2f, 0.4f, 0.8f), "WEAR");
         pack.groundMesh = pack.mainRenderer.gameObject;
+        pack.groundMesh.name = "GroundMesh";
         pack.heldMesh = Art.Box(pack.transform, "HeldMesh", new Vector3(0.4f, 0.5f, 0.25f), new Color(0.2f, 0.4f, 0.8f)).gameObject;
         pack.heldMesh.SetActive(false);
         pack.gameObject.AddComponent<LootData>();
@@ -148,7 +149,7 @@ public static class GameLoader
         collider.size = size;
         var item = go.AddComponent<T>();
         item.itemID = id;
-        item.mainRenderer = Art.Box(go.transform, name == "Backpack" ? "GroundMesh" : "Model", size, color);
+        item.mainRenderer = Art.Box(go.transform, "Model", size, color);
         var icon = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = name + " icon" };
         item.UIData = new ItemUIData { itemName = name.ToUpperInvariant(), mainInteractPrompt = prompt, canBackpack = true, icon = icon };
         db.Objects.Add(item);

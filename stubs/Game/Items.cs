@@ -139,8 +139,9 @@ public class Player : MonoBehaviour
     {
         int free = Array.FindIndex(itemSlots, s => s.IsEmpty());
         byte id = free < 0 ? HeldSlot : (byte)free;
-        if (!GetItemSlot(id).IsEmpty()) return;
-        GetItemSlot(id).item = item;
+        var slot = GetItemSlot(id);
+        if (!slot.IsEmpty()) return;
+        slot.item = item;
         item.itemState = ItemState.Held;
         item.gameObject.SetActive(false);
         character.refs.items.EquipSlot(Optionable<byte>.Some(id));

@@ -121,9 +121,8 @@ public static class Level
     static void Bush(string name, Vector3 position, Vector3 size)
     {
         var go = new GameObject(name);
-        go.transform.position = position;
+        go.transform.position = position + Vector3.up * size.y / 2f;
         go.transform.localScale = size;
-        go.transform.localPosition += Vector3.up * size.y / 2f;
         go.AddComponent<MeshFilter>().sharedMesh = Art.Cube;
         go.AddComponent<MeshRenderer>().sharedMaterial = Art.Material(new Color(0.2f, 0.5f, 0.2f));
     }
