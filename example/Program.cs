@@ -51,7 +51,7 @@ bool Command(string[] w)
             default: return false;
         }
     }
-    catch (FormatException) { return false; }
+    catch (Exception e) when (e is FormatException or OverflowException) { return false; }
     Run(Step);
     return true;
 }
@@ -71,7 +71,7 @@ void Press(ButtonControl button, float seconds)
     Run(Step);
 }
 
-// What the screen shows: the prompt, the HUD texts, the fade, the scout and the clock.
+// What the screen shows: the prompt, the HUD texts, the fade, the scout, the clock and the items lying within 60 m.
 void Screen()
 {
     var gui = GUIManager.instance;
@@ -87,4 +87,7 @@ void Screen()
     var onBack = me.player.backpackSlot.IsEmpty() ? "nothing" : me.player.backpackSlot.GetPrefabName();
     Console.WriteLine($"[Screen] cold {me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold):0.000}, extra stamina {me.data.extraStamina:0.00}, in hand: {inHand}, on back: {onBack}");
     Console.WriteLine($"[Screen] clock {clock.timeOfDay:0.00} h, day {clock.dayCount}");
+    var lying = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Where(i => i.itemState == ItemState.Ground)
+        .Select(i => (item: i, distance: Vector3.Distance(i.Center(), me.transform.position))).Where(l => l.distance <= 60f);
+    foreach (var (thing, _) in lying.OrderBy(l => l.distance)) Console.WriteLine($"[Screen] lying: {thing.GetName()} at {thing.Center()}");
 }

@@ -82,7 +82,13 @@ public class Interaction : MonoBehaviour
     {
         interactableResult = null;
         var cam = MainCamera.instance;
-        if (cam == null || !Physics.Raycast(cam.transform.position, cam.transform.forward, out var hit, Reach, ~(1 << HelperFunctions.CharacterLayer))) return;
+        if (cam == null) return;
+        // The scout's own worn backpack is kept out of its own view, as its body is by the layer mask.
+        var ownBack = character.GetComponentInChildren<BackpackOnBackVisuals>().GetComponent<Collider>();
+        ownBack.enabled = false;
+        bool seen = Physics.Raycast(cam.transform.position, cam.transform.forward, out var hit, Reach, ~(1 << HelperFunctions.CharacterLayer));
+        ownBack.enabled = true;
+        if (!seen) return;
         var target = hit.collider.GetComponentInParent<IInteractible>();
         if (target != null && target.IsInteractible(character)) interactableResult = target;
     }
