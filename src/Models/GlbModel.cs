@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -123,7 +124,7 @@ namespace NightCamp.Models
             {
                 var scenes = json["scenes"] as JArray;
                 // A missing "scene" falls back to scene 0; with no scene nodes at all, every node
-                // is visited as a root.
+                // that is no other node's child is visited as a root.
                 int defaultScene = (int?)json["scene"] ?? 0;
                 var rootNodes = scenes?[defaultScene]?["nodes"] as JArray;
                 if (rootNodes != null)
@@ -136,11 +137,12 @@ namespace NightCamp.Models
                 else
                 {
                     var nodes = json["nodes"] as JArray;
-                    // Without scenes every node is a root, so a child node's mesh is also added
-                    // again through its parent.
+                    // Without scenes the roots are the nodes that no node lists as a child; child
+                    // nodes are reached through their parents, so each mesh is added once.
+                    var children = new HashSet<int>(nodes.SelectMany(n => n["children"] ?? new JArray()).Select(c => (int)c));
                     for (int i = 0; i < nodes.Count; i++)
                     {
-                        VisitNode(i, Matrix4x4.identity);
+                        if (!children.Contains(i)) VisitNode(i, Matrix4x4.identity);
                     }
                 }
 
@@ -249,14 +251,16 @@ namespace NightCamp.Models
                     }
 
                     var tris = new List<int>(indices.Length);
+                    // A mirrored node transform (negative determinant) reverses handedness once more.
+                    bool mirrored = world.determinant < 0f;
                     // A trailing one or two indices that do not make a full triangle are dropped.
                     for (int i = 0; i + 2 < indices.Length; i += 3)
                     {
                         // The X mirror reverses handedness, so swap the winding to keep
-                        // the triangles facing out.
+                        // the triangles facing out, unless the node's own mirror has reversed it back.
                         tris.Add(baseVertex + indices[i]);
-                        tris.Add(baseVertex + indices[i + 2]);
-                        tris.Add(baseVertex + indices[i + 1]);
+                        tris.Add(baseVertex + indices[mirrored ? i + 1 : i + 2]);
+                        tris.Add(baseVertex + indices[mirrored ? i + 2 : i + 1]);
                     }
                     submeshes.Add(tris);
                     // Each primitive gets its own new material, even when primitives share a glTF
@@ -345,6 +349,7 @@ namespace NightCamp.Models
                         }
                         else
                         {
+                            UnityEngine.Object.Destroy(result);
                             result = null;
                         }
                     }

@@ -107,7 +107,7 @@ namespace NightCamp.Models
                 foreach (var m in r.sharedMaterials)
                 {
                     if (m == null || m.shader == null || m.shader.name != "W/Peak_Standard") continue;
-                    if (m.HasProperty("_MainTex") || m.HasProperty("_BaseMap")) return m; // textured
+                    if ((m.HasProperty("_MainTex") && m.GetTexture("_MainTex") != null) || (m.HasProperty("_BaseMap") && m.GetTexture("_BaseMap") != null)) return m; // textured
                     if (found == null) found = m;
                 }
             }

@@ -82,8 +82,9 @@ internal class FirePit : MonoBehaviourPun, IInteractibleConstant
         if (lit && me != null && InZone(me.Center) && me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold) > 0f)
             me.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Cold, WarmthPerSecond * Time.deltaTime);
 
-        // Only the master client puts a fire out, so the state change is sent once.
-        if (!PhotonNetwork.IsMasterClient) return;
+        // Only the master client puts a fire out, so the state change is sent once. The others
+        // still follow the night, so one that becomes master sees no stale night-to-day change.
+        if (!PhotonNetwork.IsMasterClient) { wasNight = Game.IsNight; return; }
         var night = Game.IsNight;
         // Only the night-to-day transition puts the fire out. A fire lit by day keeps burning
         // until the next morning.

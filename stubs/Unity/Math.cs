@@ -209,6 +209,7 @@ namespace UnityEngine
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(a.n * b.n);
         public Matrix4x4 transpose => new(Num.Matrix4x4.Transpose(n));
         public Matrix4x4 inverse => Num.Matrix4x4.Invert(n, out var r) ? new(r) : zero;
+        public float determinant => n.GetDeterminant();
 
         public static Vector4 operator *(Matrix4x4 m, Vector4 v)
         {
