@@ -216,6 +216,8 @@ namespace NightCamp.Models
                 // The inverse transpose keeps normals perpendicular under non-uniform scale;
                 // normalization afterwards removes any length change.
                 Matrix4x4 normalMatrix = world.inverse.transpose;
+                // A mirrored node transform (negative determinant) reverses handedness once more.
+                bool mirrored = world.determinant < 0f;
                 foreach (JToken primToken in (JArray)json["meshes"][meshIndex]["primitives"])
                 {
                     var prim = (JObject)primToken;
@@ -251,8 +253,6 @@ namespace NightCamp.Models
                     }
 
                     var tris = new List<int>(indices.Length);
-                    // A mirrored node transform (negative determinant) reverses handedness once more.
-                    bool mirrored = world.determinant < 0f;
                     // A trailing one or two indices that do not make a full triangle are dropped.
                     for (int i = 0; i + 2 < indices.Length; i += 3)
                     {
