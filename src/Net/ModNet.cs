@@ -142,7 +142,7 @@ namespace NightCamp.Net
 
             // A room object outlives the requester leaving; the item is destroyed only after the
             // tent exists.
-            PhotonNetwork.InstantiateRoomObject("NC_PlacedTent", position, rotation, 0, null);
+            PhotonNetwork.InstantiateRoomObject(ItemRegistry.PlacedTentName, position, rotation, 0, null);
             PhotonNetwork.Destroy(view.gameObject);
         }
     }

@@ -73,7 +73,7 @@ internal static class BackpackSlotNamePatch
 {
     private static void Postfix(BackpackSlot __instance, ref string __result)
     {
-        if (__instance.backpackType == Items.ItemRegistry.TentType) __result = "NC_Tent";
+        if (__instance.backpackType == Items.ItemRegistry.TentType) __result = Items.ItemRegistry.TentName;
     }
 }
 

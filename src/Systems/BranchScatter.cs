@@ -34,7 +34,7 @@ internal static class BranchScatter
         {
             tentChecked = true;
             if (Plugin.TentAtRunStart.Value && !AnyTentExists())
-                SpawnItemNear(Character.localCharacter, "NC_Tent", 2f);
+                SpawnItemNear(Character.localCharacter, ItemRegistry.TentName, 2f);
         }
 
         timer += Time.deltaTime;
@@ -87,7 +87,7 @@ internal static class BranchScatter
             if (Vector3.Angle(hit.normal, Vector3.up) > 40f) continue;
             if (Mathf.Abs(hit.point.y - around.Center.y) > 25f) continue;
 
-            GameObject obj = PhotonNetwork.InstantiateItemRoom("NC_Branches",
+            GameObject obj = PhotonNetwork.InstantiateItemRoom(ItemRegistry.BranchesName,
                 hit.point + hit.normal * 0.15f, HelperFunctions.GetRandomRotationWithUp(hit.normal), true);
             Item item = obj.GetComponent<Item>();
             // Branches are frozen in place so they stay where they were placed instead of rolling

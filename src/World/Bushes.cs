@@ -4,6 +4,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using NightCamp.Systems;
+using NightCamp.Items;
 using NightCamp.Net;
 
 namespace NightCamp.World
@@ -138,7 +139,7 @@ namespace NightCamp.World
             if (Random.value > Plugin.BushBranchChance.Value) return; // nothing to find here
             Vector2 o = Random.insideUnitCircle * (radius * 0.3f);
             var pos = center + new Vector3(o.x, radius * 0.5f, o.y);
-            var go = PhotonNetwork.InstantiateItemRoom("NC_Branches", pos, Random.rotation, true);
+            var go = PhotonNetwork.InstantiateItemRoom(ItemRegistry.BranchesName, pos, Random.rotation, true);
             // Clears kinematic state on every client so the spawned branch falls and settles.
             go.GetComponent<PhotonView>().RPC("SetKinematicRPC", RpcTarget.All, false, go.transform.position, go.transform.rotation);
         }

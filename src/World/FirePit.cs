@@ -131,7 +131,7 @@ internal class FirePit : MonoBehaviourPun, IInteractibleConstant
         var flat = Quaternion.Euler(0f, rot.eulerAngles.y, 0f);
         // This is a room object, so it outlives the player who placed it. The 1 becomes the
         // initial branchCount in Start.
-        PhotonNetwork.InstantiateRoomObject("NC_FirePit", pos, flat, 0, new object[] { 1 });
+        PhotonNetwork.InstantiateRoomObject(ItemRegistry.FirePitName, pos, flat, 0, new object[] { 1 });
     }
 
     private void HostSetState(int count, bool isLit)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using NightCamp.Items;
 using NightCamp.Systems;
 using Photon.Pun;
 using UnityEngine;
@@ -74,7 +75,7 @@ internal class PlacedTent : MonoBehaviourPun, IInteractibleConstant
         // someone may be sleeping in.
         if (!PhotonNetwork.IsMasterClient || Game.IsNightish) return;
         // The packed item spawns half a unit up so it doesn't start inside the ground.
-        var tent = PhotonNetwork.InstantiateItemRoom("NC_Tent", transform.position + Vector3.up * 0.5f, transform.rotation, true);
+        var tent = PhotonNetwork.InstantiateItemRoom(ItemRegistry.TentName, transform.position + Vector3.up * 0.5f, transform.rotation, true);
         // Turning kinematic off on every client lets the dropped item fall under physics.
         tent.GetComponent<PhotonView>().RPC("SetKinematicRPC", RpcTarget.All, false, tent.transform.position, tent.transform.rotation);
         // The item is spawned before the tent is destroyed, so the tent is never lost without an

@@ -34,7 +34,7 @@ internal static class Structures
     /// </summary>
     private static void BuildPlacedTent(Transform holder, Backpack tent)
     {
-        var go = NewNetworked(holder, "NC_PlacedTent");
+        var go = NewNetworked(holder, ItemRegistry.PlacedTentName);
 
         if (ModelLibrary.TentPitched != null)
         {
@@ -80,7 +80,7 @@ internal static class Structures
     /// </summary>
     private static void BuildFirePit(Transform holder, Item branches)
     {
-        var go = NewNetworked(holder, "NC_FirePit");
+        var go = NewNetworked(holder, ItemRegistry.FirePitName);
 
         // logs are laid down on their side and stacked
         var count = Mathf.Max(1, Plugin.BranchesToBuild.Value);
