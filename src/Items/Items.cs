@@ -70,7 +70,7 @@ namespace NightCamp.Items
             ModelLibrary.LoadAll(ModelLibrary.FindWorldMaterial(database) ?? backpackPrefab.GetComponentInChildren<Renderer>(true).sharedMaterial);
 
             // ---------------- Tent (a backpack that is carried & worn) ----------------
-            Tent = (Backpack)(object)Clone(database, backpackPrefab, TentName);
+            Tent = (Backpack)Clone(database, backpackPrefab, TentName);
             Tent.backpackType = TentType;   // marks the backpack as a tent
             Tent.slotCount = 0;             // no storage slots
             Tent.UIData.itemName = "NC_TENT";

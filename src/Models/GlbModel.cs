@@ -298,7 +298,7 @@ namespace NightCamp.Models
                     {
                         // When a slot exists but the model has no texture, a white texture is set
                         // so the base colour shows unchanged.
-                        material.SetTexture(prop, baseMap ? (Texture)baseMap : Texture2D.whiteTexture);
+                        material.SetTexture(prop, baseMap ? baseMap : Texture2D.whiteTexture);
                         material.SetTextureScale(prop, Vector2.one);
                         material.SetTextureOffset(prop, Vector2.zero);
                         hasTexture = true;
