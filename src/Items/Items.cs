@@ -336,14 +336,14 @@ namespace NightCamp.Items
         public string GetInteractionText()
         {
             // wearing needs a free backpack slot
-            bool interactorHasBackpack()
+            bool localPlayerHasBackpack()
             {
                 var c = Character.localCharacter;
                 // The prompt is built for the local player rather than the interactor passed to
                 // other calls.
                 return c != null && !c.player.backpackSlot.IsEmpty();
             }
-            return interactorHasBackpack()
+            return localPlayerHasBackpack()
                 ? "Hold: pitch tent (take off your backpack to wear)"
                 : "Wear  |  Hold: pitch tent";
         }

@@ -142,9 +142,9 @@ namespace NightCamp.Patches
             // The scoutmaster can't grab anyone standing in a safe zone.
             static bool Prefix(CharacterGrabbing __instance, Collision collision)
             {
-                Character wearer = __instance.character;
+                Character grabber = __instance.character;
                 // Grabs by ordinary players are left to the game.
-                if (wearer == null || !wearer.data.isScoutmaster)
+                if (grabber == null || !grabber.data.isScoutmaster)
                 {
                     return true;
                 }

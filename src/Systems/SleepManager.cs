@@ -84,20 +84,20 @@ internal static class SleepManager
     // fully passed out.
     private static void Count()
     {
-        int asleep = 0, conscious = 0, passed = 0;
+        int asleep = 0, living = 0, inTents = 0;
         foreach (var c in Character.AllCharacters)
         {
             if (c == null || c.isBot || c.data.dead) continue;
-            conscious++;
+            living++;
             bool slept = IsAsleep(c);
-            if (slept) passed++;
+            if (slept) inTents++;
             // Passed-out players count toward everyone asleep, but only tent sleepers count as
             // sleepers.
             if (slept || c.data.fullyPassedOut) asleep++;
         }
-        sleepers = passed;
+        sleepers = inTents;
         Asleep = asleep;
-        Needed = conscious;
+        Needed = living;
     }
 
     private static void HostCheckSkip()

@@ -244,7 +244,7 @@ internal class FirePit : MonoBehaviourPun, IInteractibleConstant
 
     #region interaction
 
-    private static bool Holding(Character c) => c != null && ItemRegistry.IsBranches(c.data.currentItem);
+    private static bool HoldingBranches(Character c) => c != null && ItemRegistry.IsBranches(c.data.currentItem);
     private static bool HoldingFood(Character c) => c != null && c.data.currentItem != null && c.data.currentItem.cooking != null && c.data.currentItem.cooking.canBeCooked;
 
     public bool holdOnFinish => false;
@@ -274,13 +274,13 @@ internal class FirePit : MonoBehaviourPun, IInteractibleConstant
     {
         // A lit pit only offers cooking, and only to someone holding cookable food.
         if (lit) return HoldingFood(Character.localCharacter) ? LocalizedText.GetText("COOK") : "Burning - safe until morning";
-        if (branchCount < Needed) return Holding(Character.localCharacter)
+        if (branchCount < Needed) return HoldingBranches(Character.localCharacter)
             ? $"Add branches ({branchCount}/{Needed})"
             : $"Needs {Needed - branchCount} more branches ({branchCount}/{Needed})";
         return "Light fire";
     }
 
-    public bool IsConstantlyInteractable(Character interactor) => lit ? HoldingFood(interactor) : (branchCount >= Needed || Holding(interactor));
+    public bool IsConstantlyInteractable(Character interactor) => lit ? HoldingFood(interactor) : (branchCount >= Needed || HoldingBranches(interactor));
     /// <summary>
     /// Cooking takes 5 s, lighting 3 s, and adding a branch 0.75 s.
     /// </summary>
@@ -298,7 +298,7 @@ internal class FirePit : MonoBehaviourPun, IInteractibleConstant
             return;
         }
 
-        if (branchCount < Needed && Holding(interactor))
+        if (branchCount < Needed && HoldingBranches(interactor))
         {
             // The branch is taken from the hand only if the removal succeeds, so an empty hand
             // can't add to the pile.

@@ -65,10 +65,10 @@ internal static class Structures
             opening).transform.localPosition = new Vector3(0, 0.01f, TentLength / 2f + 0.01f);
 
         // a trigger box around the whole tent
-        var col2 = go.AddComponent<BoxCollider>();
-        col2.isTrigger = true;
-        col2.center = new Vector3(0, TentHeight / 2f, 0);
-        col2.size = new Vector3(TentWidth, TentHeight, TentLength);
+        var trigger = go.AddComponent<BoxCollider>();
+        trigger.isTrigger = true;
+        trigger.center = new Vector3(0, TentHeight / 2f, 0);
+        trigger.size = new Vector3(TentWidth, TentHeight, TentLength);
         go.AddComponent<PlacedTent>();
 
         ItemRegistry.RegisterNetworkPrefab(go.name, go);
