@@ -18,8 +18,8 @@ namespace NightCamp
 
             if (kb.f6Key.wasPressedThisFrame) SetTime(Plugin.WarningHour.Value - 0.1f);       // warning starting
             if (kb.f10Key.wasPressedThisFrame) SetTime(Game.Clock.dayEnd - .1f);              // night about to start
-            if (kb.f7Key.wasPressedThisFrame) Systems.BranchScatter.SpawnItemNear(me, ItemRegistry.TentName, 2f);
-            if (kb.f8Key.wasPressedThisFrame) for (int i = 0; i < 3; i++) Systems.BranchScatter.SpawnItemNear(me, ItemRegistry.BranchesName, 1.5f + i * .5f);
+            if (kb.f7Key.wasPressedThisFrame) BranchScatter.SpawnItemNear(me, ItemRegistry.TentName, 2f);
+            if (kb.f8Key.wasPressedThisFrame) for (int i = 0; i < 3; i++) BranchScatter.SpawnItemNear(me, ItemRegistry.BranchesName, 1.5f + i * .5f);
             if (kb.f9Key.wasPressedThisFrame) LogState(me);
         }
 

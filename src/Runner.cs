@@ -30,9 +30,9 @@ namespace NightCamp
             if (!ItemRegistry.Ready) return;
             NightController.Tick();
             SleepManager.Tick();
-            Systems.Cozy.Tick();
+            Cozy.Tick();
             Bushes.Tick();
-            Systems.BranchScatter.Tick();
+            BranchScatter.Tick();
             DevKeys.Tick();
             Hud.Tick();
         }

@@ -11,7 +11,7 @@ internal static class EmotePatch
 {
     private static void Postfix(CharacterAnimations __instance, string emoteName)
     {
-        Systems.Cozy.OnEmote(__instance.character, emoteName);
+        Cozy.OnEmote(__instance.character, emoteName);
     }
 }
 
@@ -27,7 +27,7 @@ internal static class CampfireRoastPatch
         // Only the local player's interaction sets Roasting, since Cozy tracks only the local
         // meter.
         if (interactor != null && interactor.IsLocal && __instance.currentlyCookingItem != null)
-            Systems.Cozy.Roasting = true;
+            Cozy.Roasting = true;
     }
 
     [HarmonyPrefix]
@@ -36,15 +36,15 @@ internal static class CampfireRoastPatch
     {
         // Before base runs, while currentlyCookingItem is still set.
         if (interactor != null && interactor.IsLocal && __instance.Lit && __instance.currentlyCookingItem != null)
-            Systems.Cozy.OnRoastFinished();
+            Cozy.OnRoastFinished();
         // Cleared whether or not the burst was granted, so a finished cast always ends the
         // multiplier.
-        Systems.Cozy.Roasting = false;
+        Cozy.Roasting = false;
     }
 
     [HarmonyPostfix]
     [HarmonyPatch(nameof(Campfire.CancelCast))]
-    private static void Cancel() => Systems.Cozy.Roasting = false;
+    private static void Cancel() => Cozy.Roasting = false;
 }
 
 [HarmonyPatch(typeof(CharacterAfflictions), nameof(CharacterAfflictions.AddStatus))]

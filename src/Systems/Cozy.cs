@@ -81,7 +81,7 @@ internal static class Cozy
     private static bool SomeoneBuglingAtMyFire(Character me)
     {
         // Bugling warms everyone by that fire, not just the player blowing.
-        if (!Systems.SafeZones.TryGetZone(me.Center, out var myFire)) return false;
+        if (!SafeZones.TryGetZone(me.Center, out var myFire)) return false;
         foreach (var c in Character.AllCharacters)
         {
             if (c == null || c.data.dead) continue;
@@ -91,7 +91,7 @@ internal static class Cozy
             if (bugleSfx == null || !bugleSfx.hold) continue;
             // Fires are compared by position; 0.5 units lets the same fire match despite float
             // noise.
-            if (Systems.SafeZones.TryGetZone(c.Center, out var theirFire)
+            if (SafeZones.TryGetZone(c.Center, out var theirFire)
                 && Vector3.Distance(myFire, theirFire) < 0.5f) return true;
         }
         return false;
