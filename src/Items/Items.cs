@@ -126,9 +126,6 @@ namespace NightCamp.Items
             ModelLibrary.ApplyIcon(Tent, ModelLibrary.TentIconFile);
             ModelLibrary.ApplyIcon(Branches, ModelLibrary.BranchesIconFile);
 
-
-
-
             // add to the database and the network prefab pool
             Register(database, Tent);
             Register(database, Branches);
